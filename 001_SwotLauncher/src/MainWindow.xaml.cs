@@ -922,7 +922,7 @@ namespace SwotLauncher
                 {
                     try
                     {
-                        var exePath = System.Windows.Application.ResourceAssembly.Location;
+                        var exePath = Process.GetCurrentProcess().MainModule.FileName;
                         Process.Start(new ProcessStartInfo(exePath) { UseShellExecute = true, Verb = "runas" });
                         System.Windows.Application.Current.Shutdown();
                     }

@@ -19,23 +19,28 @@ namespace SwotLauncher
             if (!string.IsNullOrEmpty(gameId) && process != null)
             {
                 // Registering the same id again replaces the earlier process; that process keeps
-                // its own Exited handler.
-                RunningGames[gameId] = process;
+                // its own Exited handler, which then leaves the newer entry in place.
+                lock (RunningGames) RunningGames[gameId] = process;
                 TrackProcessExit(gameId, process);
             }
         }
 
         public static bool IsGameRunning(string gameId)
         {
-            if (string.IsNullOrEmpty(gameId) || !RunningGames.TryGetValue(gameId, out var process)) return false;
-            // Prunes entries whose process has exited but whose Exited handler has not yet removed
-            // them.
-            if (process.HasExited)
+            // The Exited handler changes the dictionary from a thread-pool thread, so every access
+            // holds its lock.
+            lock (RunningGames)
             {
-                RunningGames.Remove(gameId);
-                return false;
+                if (string.IsNullOrEmpty(gameId) || !RunningGames.TryGetValue(gameId, out var process)) return false;
+                // Prunes entries whose process has exited but whose Exited handler has not yet removed
+                // them.
+                if (process.HasExited)
+                {
+                    RunningGames.Remove(gameId);
+                    return false;
+                }
+                return true;
             }
-            return true;
         }
 
         private static void TrackProcessExit(string gameId, Process process)
@@ -46,8 +51,17 @@ namespace SwotLauncher
             process.Exited += (s, args) =>
             {
                 // Runs on a thread-pool thread, not the UI thread.
-                RunningGames.Remove(gameId);
-                if (Application.Current != null)
+                bool replaced;
+                lock (RunningGames)
+                {
+                    // A newer process registered under the same id keeps its entry, and its game
+                    // is not reported closed.
+                    replaced = RunningGames.TryGetValue(gameId, out var current) && current != process;
+                    if (!replaced) RunningGames.Remove(gameId);
+                }
+                // Nothing else holds the process once its entry is gone.
+                process.Dispose();
+                if (!replaced && Application.Current != null)
                 {
                     // Marshals to the UI thread so GameClosed subscribers can touch WPF controls
                     // directly.

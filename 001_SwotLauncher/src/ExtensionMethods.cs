@@ -41,15 +41,18 @@ namespace SwotLauncher
             element.RenderTransform = new ScaleTransform(1.0, 1.0);
             element.RenderTransformOrigin = new Point(0.5, 0.5);
             
-            // Begin runs after the transform is set; the storyboard is not kept, so it cannot be
-            // stopped directly.
-            storyboard.Begin();
+            // Begin runs after the transform is set; the storyboard is kept in the element's
+            // resources and begun controllable, so StopPulseAnimation can stop it.
+            element.Resources["PulseStoryboard"] = storyboard;
+            storyboard.Begin(element, true);
         }
 
         public static void StopPulseAnimation(this FrameworkElement element)
         {
-            // Stops the pulse by removing the animated transform, leaving the element at normal
-            // scale.
+            // Stops the pulse storyboard and removes the animated transform, leaving the element at
+            // normal scale.
+            (element.Resources["PulseStoryboard"] as Storyboard)?.Stop(element);
+            element.Resources.Remove("PulseStoryboard");
             element.RenderTransform = null;
         }
     }

@@ -194,8 +194,8 @@ namespace SwotLauncher
             if (isLoading)
             {
                 LoadingOverlay.Visibility = Visibility.Visible;
-                // Begin with the spinner as target so Stop on the same element can end it.
-                _loadingAnimation.Begin(LoadingSpinner);
+                // Controllable, with the spinner as target, so Stop on the same element can end it.
+                _loadingAnimation.Begin(LoadingSpinner, true);
             }
             else
             {

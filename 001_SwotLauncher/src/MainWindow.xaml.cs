@@ -334,7 +334,7 @@ namespace SwotLauncher
             {
                 string appName = "SwotLauncher";
                 string runKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
-                var key = Registry.CurrentUser.OpenSubKey(runKey, true);
+                using var key = Registry.CurrentUser.OpenSubKey(runKey, true);
                 if (enable)
                     key?.SetValue(appName, Process.GetCurrentProcess().MainModule?.FileName);
                 else
@@ -440,7 +440,7 @@ namespace SwotLauncher
 
             if (LoginWindow.LoggedInUsername != null)
             {
-                if (!ActiveGameManager.IsGameRunning(_selectedGame?.id))
+                if (!_gameList.Any(g => ActiveGameManager.IsGameRunning(g.id)))
                 {
                     await _launcherCore.SetUserOnlineStatus(LoginWindow.LoggedInUsername, "launcher");
                 }
@@ -865,6 +865,7 @@ namespace SwotLauncher
                 Log($"ERRORE ActionButton: {ex}");
                 _selectedGameStatus.State = GameState.Error;
                 _selectedGameStatus.ErrorMessage = ex.Message;
+                UpdateDetailViewUI();
             }
             finally
             {
@@ -905,7 +906,7 @@ namespace SwotLauncher
                 var newPath = PathInput.Text;
                 if (string.IsNullOrWhiteSpace(newPath)) return;
                 Directory.CreateDirectory(newPath);
-                Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\SwotLauncher")?.SetValue("GameInstallPath", newPath);
+                using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\SwotLauncher")) key?.SetValue("GameInstallPath", newPath);
                 _launcherCore.UpdateInstallPath(newPath);
                 MigrationStatusText.Text = "Percorso salvato.";
             }
@@ -953,7 +954,7 @@ namespace SwotLauncher
             {
                 MigrationStatusText.Text = "Migrazione completata!";
                 _launcherCore.UpdateInstallPath(newPath);
-                Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\SwotLauncher")?.SetValue("GameInstallPath", newPath);
+                using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\SwotLauncher")) key?.SetValue("GameInstallPath", newPath);
             }
             MigrateButton.IsEnabled = true;
             SavePathButton.IsEnabled = true;

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Diagnostics;
 using System.Threading.Tasks;
 using System.Windows;
@@ -58,7 +59,9 @@ namespace SwotLauncher.Updater
                     {
                         // Reached only after about ten seconds of polling; every process with the
                         // launcher's name is killed, not just the one that started this updater.
+                        // Kill only requests the end, so the wait lets the files unlock first.
                         proc.Kill();
+                        proc.WaitForExit();
                     }
                 });
 
@@ -70,9 +73,11 @@ namespace SwotLauncher.Updater
                 {
                     using (ZipArchive archive = ZipFile.OpenRead(zipPath))
                     {
-                        // An empty archive would divide by zero below; with 1 the loop simply
-                        // reports nothing and the bar stays at 0.
-                        int totalFiles = archive.Entries.Count > 0 ? archive.Entries.Count : 1;
+                        // Only file entries advance the bar, so folders are left out of the total.
+                        // An archive with no files would divide by zero below; with 1 the loop
+                        // simply reports nothing and the bar stays at 0.
+                        int fileEntries = archive.Entries.Count(entry => !string.IsNullOrEmpty(entry.Name));
+                        int totalFiles = fileEntries > 0 ? fileEntries : 1;
                         int extractedFiles = 0;
 
                         string baseFullPath = Path.GetFullPath(installFolder);
@@ -109,9 +114,6 @@ namespace SwotLauncher.Updater
                                 // Aggiorna la UI nel thread principale
                                 this.Dispatcher.Invoke(() =>
                                 {
-                                    // Folder entries are counted in totalFiles but never increment
-                                    // extractedFiles, so an archive with directory entries ends
-                                    // below 100 percent; e.g. 8 files and 2 folders stops at 80.
                                     UpdateProgressBar.Value = (double)extractedFiles / totalFiles * 100;
                                 });
                             }

@@ -107,7 +107,7 @@ namespace SwotLauncher.Updater
                                 Directory.CreateDirectory(Path.GetDirectoryName(destinationPath));
 
                                 // Estrae (sovrascrivendo) il file
-                                System.IO.Compression.ZipFileExtensions.ExtractToFile(entry, destinationPath, overwrite: true);
+                                entry.ExtractToFile(destinationPath, overwrite: true);
 
                                 extractedFiles++;
 

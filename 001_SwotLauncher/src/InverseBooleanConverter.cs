@@ -11,9 +11,8 @@ namespace SwotLauncher
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            if (value is bool) 
+            if (value is bool val)
             {
-                bool val = (bool)value;
                 return !val;
             }
             // Non-bool input, including null, yields false rather than passing through.
@@ -22,9 +21,8 @@ namespace SwotLauncher
  
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            if (value is bool)
+            if (value is bool val)
             {
-                bool val = (bool)value;
                 return !val;
             }
             return false;

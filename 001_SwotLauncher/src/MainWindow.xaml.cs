@@ -75,18 +75,15 @@ namespace SwotLauncher
 
                 if (string.IsNullOrEmpty(imageName) || imageName == "background.png")
                 {
-                    var imageOpacity = 1.0;
-                    backgroundBrush = new ImageBrush(new BitmapImage(new Uri("pack://application:,,,/Resources/background.png"))) { Stretch = Stretch.UniformToFill, Opacity = imageOpacity };
+                    backgroundBrush = new ImageBrush(new BitmapImage(new Uri("pack://application:,,,/Resources/background.png"))) { Stretch = Stretch.UniformToFill, Opacity = 1.0 };
                 }
                 else if (imageName.StartsWith("http"))
                 {
-                    var imageOpacity = 1.0;
-                    backgroundBrush = new ImageBrush(new BitmapImage(new Uri(imageName))) { Stretch = Stretch.UniformToFill, Opacity = imageOpacity };
+                    backgroundBrush = new ImageBrush(new BitmapImage(new Uri(imageName))) { Stretch = Stretch.UniformToFill, Opacity = 1.0 };
                 }
                 else
                 {
-                    var imageOpacity = 1.0;
-                    backgroundBrush = new ImageBrush(new BitmapImage(new Uri($"https://playhub.example/api/img/{imageName}", UriKind.Absolute))) { Stretch = Stretch.UniformToFill, Opacity = imageOpacity };
+                    backgroundBrush = new ImageBrush(new BitmapImage(new Uri($"https://playhub.example/api/img/{imageName}", UriKind.Absolute))) { Stretch = Stretch.UniformToFill, Opacity = 1.0 };
                 }
 
                 MainBackground.Background = backgroundBrush;
@@ -233,7 +230,7 @@ namespace SwotLauncher
                     {
                         _isLauncherUpdating = true;
                         
-                        ShowLauncherUpdateView(true, $"Download aggiornamento in corso...");
+                        ShowLauncherUpdateView(true, "Download aggiornamento in corso...");
 
                         // PREPARA IL PERCORSO DI DOWNLOAD PER L'UPDATER
                         string updateTempDir = Path.Combine(Path.GetTempPath(), "SwotLauncherUpdates");
@@ -742,8 +739,7 @@ namespace SwotLauncher
                 
                 UpdateDownloadInfo(message, percentage, mbps); 
                 
-                string speedString = mbps > 0 ? $"{mbps:F1} MB/s" : "Connessione...";
-                SpeedText.Text = speedString;
+                SpeedText.Text = mbps > 0 ? $"{mbps:F1} MB/s" : "Connessione...";
             });
         }
 
@@ -812,7 +808,7 @@ namespace SwotLauncher
                         _selectedGameStatus.State = GameState.Downloading;
                         UpdateDetailViewUI();
 
-                        SetupDownloadProgress(); // Nessun parametro necessario
+                        SetupDownloadProgress();
 
                         var progress = new Progress<(string Message, int Percentage, double MBps)>(update =>
                         {

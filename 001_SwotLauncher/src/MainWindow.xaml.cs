@@ -222,9 +222,9 @@ namespace SwotLauncher
 
                 using var client = new HttpClient();
                 string json = await client.GetStringAsync(jsonUrl);
-                var update = JsonConvert.DeserializeObject<LauncherVersionInfo>(json);
+                var versionInfo = JsonConvert.DeserializeObject<LauncherVersionInfo>(json);
 
-                if (update != null && Version.TryParse(update.version, out var serverVersion))
+                if (versionInfo != null && Version.TryParse(versionInfo.version, out var serverVersion))
                 {
                     if (serverVersion > currentVersion)
                     {
@@ -235,7 +235,7 @@ namespace SwotLauncher
                         // PREPARA IL PERCORSO DI DOWNLOAD PER L'UPDATER
                         string updateTempDir = Path.Combine(Path.GetTempPath(), "SwotLauncherUpdates");
                         Directory.CreateDirectory(updateTempDir);
-                        _downloadedUpdatePath = Path.Combine(updateTempDir, Path.GetFileName(update.downloadUrl));
+                        _downloadedUpdatePath = Path.Combine(updateTempDir, Path.GetFileName(versionInfo.downloadUrl));
 
                         var progress = new Progress<(string Message, int Percentage, double MBps)>(update =>
                         {
@@ -251,7 +251,7 @@ namespace SwotLauncher
                         _launcherUpdateCancellationTokenSource = new CancellationTokenSource();
                         
                         // SCARICA L'ASSET
-                        bool downloadSuccess = await _launcherCore.DownloadLauncherUpdate(update.downloadUrl, _downloadedUpdatePath, progress, _launcherUpdateCancellationTokenSource.Token);
+                        bool downloadSuccess = await _launcherCore.DownloadLauncherUpdate(versionInfo.downloadUrl, _downloadedUpdatePath, progress, _launcherUpdateCancellationTokenSource.Token);
                         
                         if (downloadSuccess)
                         {

@@ -401,7 +401,7 @@ namespace SwotLauncher
             LauncherUpdateView.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
             MainLauncherContent.IsEnabled = !show;
             MinimizeButton.IsEnabled = !show;
-            MaximimizeButton.IsEnabled = !show;
+            MaximizeButton.IsEnabled = !show;
             CloseButton.IsEnabled = !show;
 
             if (show)
@@ -969,7 +969,7 @@ namespace SwotLauncher
         }
 
         private void MinimizeButton_Click(object sender, RoutedEventArgs e) {this.WindowState = WindowState.Minimized;}
-        private void MaximimizeButton_Click(object sender, RoutedEventArgs e) {this.WindowState = this.WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized;}
+        private void MaximizeButton_Click(object sender, RoutedEventArgs e) {this.WindowState = this.WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized;}
         private void CloseButton_Click(object sender, RoutedEventArgs e) { this.Close(); }
         private void OnMouseLeftButtonDownHandler(object sender, MouseButtonEventArgs e) { if (e.ChangedButton == MouseButton.Left && e.ButtonState == MouseButtonState.Pressed) this.DragMove(); }
         private void MainWindow_Closing(object sender, System.ComponentModel.CancelEventArgs e)
